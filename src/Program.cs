@@ -16,6 +16,7 @@ using System.Drawing.Drawing2D;
 class Program
 {
   public static string JRE = "JRE-23.0.1";
+  public static string site = Environment.GetEnvironmentVariable("DOWNLOAD_SITE") ?? "https://downloads.example/";
   static void Main(string[] args)
   {
     new MainClass();
@@ -124,7 +125,7 @@ public class MyForm : Form {
   }
 
   private void step1(){
-    string url = "https://downloads.example/TRAD/Download/fixed-width-font.zip";
+    string url = Program.site + "TRAD/Download/fixed-width-font.zip";
     label2.Location = new Point(30, 80);
     label2.Size = new Size(250, 60);
     label2.Text = msgs.downloading + url;
@@ -136,7 +137,7 @@ public class MyForm : Form {
   }
 
   private void step2(){
-    string url = "https://downloads.example/TRAD/Download/Windows/" + Program.JRE + ".zip";
+    string url = Program.site + "TRAD/Download/Windows/" + Program.JRE + ".zip";
     label2.Location = new Point(30, 80);
     label2.Size = new Size(250, 60);
     label2.Text = msgs.downloading + url;
@@ -150,7 +151,7 @@ public class MyForm : Form {
   private void step3(){
     string installer = Path.GetFileName(Application.ExecutablePath);
     string zip = installer.Substring(0, 15) + ".zip";
-    string url = "https://downloads.example/TRAD/Download/Windows/" + zip;
+    string url = Program.site + "TRAD/Download/Windows/" + zip;
 
     label2.Location = new Point(30, 80);
     label2.Size = new Size(250, 60);
@@ -275,7 +276,7 @@ class Zip {
 
   private static bool isInside(string where, string name) {
     string baseDir = Path.GetFullPath(where == "" ? "." : where);
-    if(!baseDir.EndsWith("\\")) baseDir += "\\";
+    if(!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString())) baseDir += Path.DirectorySeparatorChar;
     string target = Path.GetFullPath(where + name);
     return target.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase);
   }
