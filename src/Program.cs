@@ -150,7 +150,7 @@ public class MyForm : Form {
 
   private void step3(){
     string installer = Path.GetFileName(Application.ExecutablePath);
-    string zip = installer.Substring(0, 15) + ".zip";
+    string zip = installer.Substring(0, Math.Min(15, installer.Length)) + ".zip";
     string url = Program.site + "TRAD/Download/Windows/" + zip;
 
     label2.Location = new Point(30, 80);
@@ -165,7 +165,7 @@ public class MyForm : Form {
     string output = call("attrib.exe", " -h -a \"" + destinationDir + "conf\\.TRADhistory\"");
     if(output != ""){
       MessageBox.Show(output, msgs.errorTitle + ":step3", MessageBoxButtons.OK);
-      Application.Exit();
+      Environment.Exit(1);
     }
   }
 
@@ -173,22 +173,28 @@ public class MyForm : Form {
     string sex = "Software\\Classes\\";
     RegistryKey key = Registry.CurrentUser.CreateSubKey(sex + ".dad");
     key.SetValue("", "DandDInstance");
+    key.Close();
 
     key = Registry.CurrentUser.CreateSubKey(sex + "DandDInstance\\DefaultIcon");
     key.SetValue("", destinationDir + "icons\\DandD.ico");
+    key.Close();
 
     key = Registry.CurrentUser.CreateSubKey(sex + "DandDInstance\\shell\\open\\command");
     string command = "\"" + destinationDir + "TRAD.exe\" \"%1\"";
     key.SetValue("", command);
+    key.Close();
 
     key = Registry.CurrentUser.CreateSubKey(sex + ".TRAD");
     key.SetValue("", "TRAD");
+    key.Close();
 
     key = Registry.CurrentUser.CreateSubKey(sex + "TRAD\\DefaultIcon");
     key.SetValue("", destinationDir + "icons\\TRADfile.ico");
+    key.Close();
 
     key = Registry.CurrentUser.CreateSubKey(sex + "TRAD\\shell\\open\\command");
     key.SetValue("", command);
+    key.Close();
 
     key = Registry.CurrentUser.CreateSubKey(sex + "Applications\\TRAD.exe\\shell\\open\\command");
     key.SetValue("", command);
@@ -237,7 +243,7 @@ public class Download {
       }else Directory.CreateDirectory(directory);
     }catch(Exception){
       MessageBox.Show(MainClass.msgs.admin);
-      Application.Exit();
+      Environment.Exit(1);
     }
 
     string zipFile = directory + fileName;
@@ -253,7 +259,7 @@ public class Download {
       else{
         Messages msgs = MainClass.msgs;
         MessageBox.Show(msgs.failed + url, msgs.errorTitle + ":Download", MessageBoxButtons.OK);
-        Application.Exit();
+        Environment.Exit(1);
       }
     }
     return zipFile;
