@@ -170,39 +170,39 @@ public class MyForm : Form {
   }
 
   private void step4(){
-    string sex = "Software\\Classes\\";
-    RegistryKey key = Registry.CurrentUser.CreateSubKey(sex + ".dad");
+    string classes = "Software\\Classes\\";
+    RegistryKey key = Registry.CurrentUser.CreateSubKey(classes + ".dad");
     key.SetValue("", "DandDInstance");
     key.Close();
 
-    key = Registry.CurrentUser.CreateSubKey(sex + "DandDInstance\\DefaultIcon");
+    key = Registry.CurrentUser.CreateSubKey(classes + "DandDInstance\\DefaultIcon");
     key.SetValue("", destinationDir + "icons\\DandD.ico");
     key.Close();
 
-    key = Registry.CurrentUser.CreateSubKey(sex + "DandDInstance\\shell\\open\\command");
+    key = Registry.CurrentUser.CreateSubKey(classes + "DandDInstance\\shell\\open\\command");
     string command = "\"" + destinationDir + "TRAD.exe\" \"%1\"";
     key.SetValue("", command);
     key.Close();
 
-    key = Registry.CurrentUser.CreateSubKey(sex + ".TRAD");
+    key = Registry.CurrentUser.CreateSubKey(classes + ".TRAD");
     key.SetValue("", "TRAD");
     key.Close();
 
-    key = Registry.CurrentUser.CreateSubKey(sex + "TRAD\\DefaultIcon");
+    key = Registry.CurrentUser.CreateSubKey(classes + "TRAD\\DefaultIcon");
     key.SetValue("", destinationDir + "icons\\TRADfile.ico");
     key.Close();
 
-    key = Registry.CurrentUser.CreateSubKey(sex + "TRAD\\shell\\open\\command");
+    key = Registry.CurrentUser.CreateSubKey(classes + "TRAD\\shell\\open\\command");
     key.SetValue("", command);
     key.Close();
 
-    key = Registry.CurrentUser.CreateSubKey(sex + "Applications\\TRAD.exe\\shell\\open\\command");
+    key = Registry.CurrentUser.CreateSubKey(classes + "Applications\\TRAD.exe\\shell\\open\\command");
     key.SetValue("", command);
     key.Close();
 
     string slnk = destinationDir + "Shortcut.exe";
-    string deskTop = System.Environment.GetEnvironmentVariable("USERPROFILE");
-    string arg = " /f:\"" + deskTop + "\\Desktop\\TRAD.lnk\" /a:c /t:\"" + destinationDir + "TRAD.exe\"";
+    string userProfilePath = System.Environment.GetEnvironmentVariable("USERPROFILE");
+    string arg = " /f:\"" + userProfilePath + "\\Desktop\\TRAD.lnk\" /a:c /t:\"" + destinationDir + "TRAD.exe\"";
     string output = call(slnk, arg);
     File.Delete(slnk);
   }
@@ -269,8 +269,8 @@ public class Download {
 class Zip {
   public static void unzip(string zipFile, string where) {
     var zipStorer = ZipStorer.Open(zipFile, FileAccess.Read);
-    var entryes = zipStorer.ReadCentralDir();
-    foreach (var entry in entryes) {
+    var entries = zipStorer.ReadCentralDir();
+    foreach (var entry in entries) {
       if(Path.GetFileName(entry.FilenameInZip) != "install.vbs" &&
         Path.GetFileName(entry.FilenameInZip) != ".DS_Store" &&
         isInside(where, entry.FilenameInZip))
