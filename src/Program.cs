@@ -34,8 +34,7 @@ class MainClass {
     }else{
       myForm = new MyForm(msgs.title);
       string exe = Assembly.GetExecutingAssembly().Location;
-      var icon = Icon.ExtractAssociatedIcon(exe);
-      myForm.Icon = icon;
+      myForm.Icon = Icon.ExtractAssociatedIcon(exe);
       Application.Run(myForm);
     }
   }
@@ -203,7 +202,7 @@ public class MyForm : Form {
     string slnk = destinationDir + "Shortcut.exe";
     string userProfilePath = System.Environment.GetEnvironmentVariable("USERPROFILE");
     string arg = " /f:\"" + userProfilePath + "\\Desktop\\TRAD.lnk\" /a:c /t:\"" + destinationDir + "TRAD.exe\"";
-    string output = call(slnk, arg);
+    call(slnk, arg);
     File.Delete(slnk);
   }
 
@@ -226,8 +225,7 @@ public class Download {
   public static string file(string url, string fileName, string destinationDir, MyForm myForm) {
     Cursor current = Cursor.Current;
     Cursor.Current = Cursors.WaitCursor;
-    Task<string> t = DownloadAsync(url, fileName, destinationDir, myForm);
-    string zipFile = t.Result;
+    string zipFile = DownloadAsync(url, fileName, destinationDir, myForm).Result;
     Cursor.Current = current;
     return zipFile;
   }
